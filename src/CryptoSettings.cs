@@ -21,7 +21,7 @@ internal class CryptoSettings
         // A new profile starts at the lowest level that the Level setter accepts.
         level = IntConstants.ymi(7);
         isReadOnly = IntConstants.ymi(2) != 0;
-        cryptoProvider = SettingsXmlHelper.wqb();
+        cryptoProvider = SettingsXmlHelper.CreateRsaProvider();
     }
 
     public string DisplayName
@@ -42,7 +42,7 @@ internal class CryptoSettings
                 description = value;
                 // A new description gets a fresh provider, and both key arrays are cleared so the
                 // getters rebuild them through KeyLoader.won on next read.
-                cryptoProvider = SettingsXmlHelper.wqb();
+                cryptoProvider = SettingsXmlHelper.CreateRsaProvider();
                 publicKey = null;
                 privateKey = null;
             }
@@ -176,15 +176,15 @@ internal class CryptoSettings
             }
             else if (name == StringConstants.ymc(6596))
             {
-                SettingsXmlHelper.wpu(cryptoProvider, reader, StringConstants.ymc(6596));
+                SettingsXmlHelper.ReadRsaKey(cryptoProvider, reader, StringConstants.ymc(6596));
             }
             else if (name == StringConstants.ymc(6533))
             {
-                publicKey = SettingsXmlHelper.wpr(reader, StringConstants.ymc(6533));
+                publicKey = SettingsXmlHelper.ReadBase64NamedElement(reader, StringConstants.ymc(6533));
             }
             else if (name == StringConstants.ymc(6549))
             {
-                privateKey = SettingsXmlHelper.wpr(reader, StringConstants.ymc(6549));
+                privateKey = SettingsXmlHelper.ReadBase64NamedElement(reader, StringConstants.ymc(6549));
             }
             else if (name == StringConstants.ymc(6560))
             {
@@ -221,7 +221,7 @@ internal class CryptoSettings
         {
             writer.WriteElementString(StringConstants.ymc(6277), Description);
         }
-        SettingsXmlHelper.wpt(CryptoProvider, writer, StringConstants.ymc(8045), full);
+        SettingsXmlHelper.WriteRsaKey(CryptoProvider, writer, StringConstants.ymc(8045), full);
         // The PublicKey and PrivateKey getters are used, not the fields, so missing keys are built
         // before being written as Base64.
         writer.WriteElementString(StringConstants.ymc(7951), Convert.ToBase64String(PublicKey));

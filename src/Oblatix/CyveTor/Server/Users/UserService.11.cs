@@ -40,19 +40,5 @@ namespace Oblatix.CyveTor.Server.Users
                 }
             }
         }
-
-        /// <summary>
-        /// Users are handled one at a time, in the given order.
-        /// </summary>
-        public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
-        {
-            using (Profiler.Task("UserService.UpdateNamesFromActiveDirectory"))
-            {
-                foreach (var user in users)
-                {
-                    await UpdateNameFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
-                }
-            }
-        }
     }
 }

@@ -21,42 +21,6 @@ using Microsoft.Extensions.Logging;
 
 public partial class UserService : IUserService
 {
-    public async Task<ServerUser> CreateUserAsync(
-        IUserSource cyveTorUser,
-        CancellationToken cancellationToken)
-    {
-        using var _ = Profiler.Task("UserService.CreateUserAsync");
-        var mtUser = (CyveTorUser)cyveTorUser;
-        if(string.IsNullOrEmpty(mtUser.LockSecret) ||
-           string.IsNullOrEmpty(mtUser.Username) ||
-           mtUser.ValidateEmail() == false)
-            throw new ArgumentException("CreateUser arguments are invalid or missing.");
-
-        var passwordHash = SecretHasher.CalculateSha256Hash(mtUser.LockSecret);
-
-        var user = ServerUser.CreateNew(
-            "CyveTor",
-            mtUser.UserKey,
-            mtUser.Username,
-            mtUser.DisplayName,
-            null,
-            null,
-            null,
-            passwordHash,
-            1,
-            null);
-
-        var hasLicenseLimitBeenReached = !await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
-
-        if (hasLicenseLimitBeenReached)
-        {
-            user = user.Archive();
-        }
-
-        var result = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-        return result;
-    }
-
     public async Task ChangeUserEmailAsync(
         int userId,
         string email,
@@ -97,7 +61,7 @@ public partial class UserService : IUserService
     {
         var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
 
-        var noTeamsAndWorkTypesUserLimitReached = await IsUserCountBelowLicenseLimitAsync(cancellationToken)
+        var noTeamsAndWorkTypesUserLimitReached = await CheckUserLimitAsync(cancellationToken)
             .ConfigureAwait(false);
 
         var builder = new UsersAllowedOperationsBuilder(
@@ -107,7 +71,7 @@ public partial class UserService : IUserService
                 noTeamsAndWorkTypesUserLimitReached));
 
         return builder
-            .GetAllowedOperations(user)
+            .GetOperations(user)
             .Contains(serverUserOperation);
     }
 

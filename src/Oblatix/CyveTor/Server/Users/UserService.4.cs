@@ -32,7 +32,7 @@ namespace Oblatix.CyveTor.Server.Users
                 // The deleted flag is saved before references are removed; if the cleanup fails,
                 // the account stays deleted with some references left behind.
                 await _userDatabase.SaveAsync(userToDeleteSingleOrDefault.Delete(), cancellationToken).ConfigureAwait(false);
-                await RemoveAllUserReferencesAsync(userToDeleteSingleOrDefault, cancellationToken).ConfigureAwait(false);
+                await RemoveAllUserReferences(userToDeleteSingleOrDefault, cancellationToken).ConfigureAwait(false);
             }
         }
 
@@ -99,9 +99,9 @@ namespace Oblatix.CyveTor.Server.Users
         {
             var timeline = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
 
-            // Only timelines whose UserID matches are deleted, one call each, with "DeleteUser"
+            // Only timelines whose OwnerId matches are deleted, one call each, with "DeleteUser"
             // passed as the reason.
-            foreach (var deletedUsersTimeline in timeline.Where(t => t.UserID == userId))
+            foreach (var deletedUsersTimeline in timeline.Where(t => t.OwnerId == userId))
             {
                 await _timelineService.DeleteTimelineAsync(deletedUsersTimeline.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);
             }

@@ -17,7 +17,7 @@ public partial class UserService : IUserService
             new UserAllowedOperationsBuilder(
                 authenticationType,
                 currentUserId,
-                await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false)));
+                await CheckUserLimitAsync(cancellationToken).ConfigureAwait(false)));
 
         // ToDictionary throws on a repeated UserId in the input.
         var userOperations = users.ToDictionary(
@@ -81,7 +81,7 @@ public partial class UserService : IUserService
 
                 // The limit is checked before this user is saved, so the new user is not yet
                 // counted against it.
-                var isLicenseLimitAlreadyReached = !await IsUserCountBelowLicenseLimitAsync(cancellationToken);
+                var isLicenseLimitAlreadyReached = !await CheckUserLimitAsync(cancellationToken);
                 if (isLicenseLimitAlreadyReached)
                 {
                     // When the license is already full, the user is still stored, but archived

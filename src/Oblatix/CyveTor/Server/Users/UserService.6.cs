@@ -27,12 +27,12 @@ namespace Oblatix.CyveTor.Server.Users
 
         public async Task<bool> CheckUserLimitAsync(CancellationToken cancellationToken)
         {
-            var license = _licenseReader.GetLicenseDetails();
+            var license = _licenseReader.Resolve();
             var allServerUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
             // With no licence details the limit falls back to 1, so the check passes only while no
             // non-archived user exists; the comparison is strict, so a limit of 10 allows an
             // eleventh user only when fewer than 10 are active.
-            return allServerUsers.Length < (license?.Limits.MaxUsers ?? 1);
+            return allServerUsers.Length < (license?.AggregateLicense.SeatCount ?? 1);
         }
 
         public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
@@ -76,7 +76,7 @@ namespace Oblatix.CyveTor.Server.Users
 
             foreach (var serverUser in allServerUsers.Where(a => a.Deleted))
             {
-                await RemoveAllUserReferencesAsync(serverUser, cancellationToken).ConfigureAwait(false);
+                await RemoveAllUserReferences(serverUser, cancellationToken).ConfigureAwait(false);
             }
         }
     }

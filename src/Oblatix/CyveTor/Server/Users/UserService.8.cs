@@ -82,7 +82,7 @@ public partial class UserService : IUserService
             await _teamDatabase.SaveAsync(team.RemoveMember(user.UserId), cancellationToken).ConfigureAwait(false);
         }
 
-        await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+        await DeleteCustomWorkTimeAsync(user.UserId, cancellationToken).ConfigureAwait(false);
         await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
 
         var settings = await _globalAppSettings.GetUpdaterAsync(

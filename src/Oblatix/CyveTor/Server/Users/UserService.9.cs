@@ -40,7 +40,7 @@ public partial class UserService : IUserService
             // in the group share that Windows name, and with no match the first account stays.
             ServerUser activeUser =
                 windowsUser is not null ?
-                    usersWithSameUsername.SingleOrDefault(p => p.WindowsUsername == windowsUser.IntendedUsername
+                    usersWithSameUsername.SingleOrDefault(p => p.WindowsUsername == windowsUser.Username
                     ) ?? usersWithSameUsername[0]
                     : usersWithSameUsername[0];
 

@@ -39,12 +39,32 @@ namespace Oblatix.CyveTor.Server.Users
         IServiceProvider serviceProvider,
         TagCombinationListDatabase tagCombinationListDatabase,
         AnnualLeaveDatabase annualLeaveDatabase,
-        AssignmentUpdaterFactory assignmentUpdaterFactory
+        AssignmentUpdaterFactory assignmentUpdaterFactory,
+        LeaveSettingsDatabase leaveSettingsDatabase
     ) : IUserService
     {
         private readonly LicenseResolver _licenseReader = serviceProvider.GetRequiredService<LicenseResolver>();
 
         private readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
+
+        private readonly IUserDatabase _userDatabase = userDatabase;
+        private readonly ServerRoleDatabase _serverRoleDatabase = serverRoleDatabase;
+        private readonly TeamDatabase _teamDatabase = teamDatabase;
+        private readonly LeaveService _leaveService = leaveService;
+        private readonly LeaveTypeDatabase _leaveTypeDatabase = leaveTypeDatabase;
+        private readonly IWindowsUserFinder _windowsUserFinder = windowsUserFinder;
+        private readonly ITimelineService _timelineService = timelineService;
+        private readonly PasswordHasher _passwordHasher = passwordHasher;
+        private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService = screenshotsDiagnosticsService;
+        private readonly GlobalAppSettings _globalAppSettings = globalAppSettings;
+        private readonly ILogger<UserService> _logger = logger;
+        private readonly TokenGenerator _tokenGenerator = tokenGenerator;
+        private readonly IUserContextScopeFactory _userContextScopeFactory = userContextScopeFactory;
+        private readonly IMultitenancySettings _multitenancySettings = multitenancySettings;
+        private readonly NotificationService _notificationService = notificationService;
+        private readonly TagCombinationListDatabase _tagCombinationListDatabase = tagCombinationListDatabase;
+        private readonly AnnualLeaveDatabase _annualLeaveDatabase = annualLeaveDatabase;
+        private readonly AssignmentUpdaterFactory _assignmentUpdaterFactory = assignmentUpdaterFactory;
 
         public bool CanEditUsers => true;
 
@@ -52,7 +72,7 @@ namespace Oblatix.CyveTor.Server.Users
         {
             // The global timeline lock is taken before the per-user lock. Other paths here acquire
             // the two locks in the same order.
-            AsyncGlobalLock globalLock = await AsyncGlobalLock.LockForTimelineChanges(nameof(DeleteAsync), cancellationToken);
+            using AsyncGlobalLock globalLock = await AsyncGlobalLock.LockForTimelineChanges(nameof(DeleteAsync), cancellationToken);
             using AsyncLockWithKey.ReleaseToken _ = await userDatabase.UserLock.LockAsync(userId, cancellationToken);
 
             logger.LogWarning("Deleting user {userId}.", userId);
@@ -66,30 +86,10 @@ namespace Oblatix.CyveTor.Server.Users
             logger.LogWarning("User {userId} was deleted.", userId);
         }
 
-        public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
-        {
-            AsyncGlobalLock globalLock = await AsyncGlobalLock.LockForTimelineChanges(nameof(RemoveAllDeletedUserReferencesAsync), cancellationToken);
-            // The deleted ids are read once, so users deleted while this loop runs are not cleaned
-            // from settings until the next call.
-            IEnumerable<int> deletedUserIds = await userDatabase.GetDeletedUserIdsAsync(cancellationToken);
-            logger.LogDebug("Removing references to users that have been deleted: {deletedUserIds}.", string.Join(", ", deletedUserIds));
-
-            // The user list is loaded fully before any per-user lock is taken, so no database
-            // enumeration stays open while the locks are held.
-            IEnumerable<ServerUser> users = await userDatabase.GetAllAsync(cancellationToken).ToListAsync(cancellationToken);
-            foreach (ServerUser user in users)
-            {
-                using AsyncLockWithKey.ReleaseToken _ = await userDatabase.UserLock.LockAsync(user.UserId, cancellationToken);
-                logger.LogDebug("Removing references to deleted users from user {userId} settings.", user.UserId);
-                // Each user's settings are cleaned under that user's own lock, one user at a time.
-                await RemoveAllReferencesToMissingUsersFromUserSettings(user, deletedUserIds, cancellationToken);
-            }
-        }
-
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]
         public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
         {
-            AsyncGlobalLock globalLock = await AsyncGlobalLock.LockForTimelineChanges(nameof(UpdateNamesFromActiveDirectoryAsync), cancellationToken);
+            using AsyncGlobalLock globalLock = await AsyncGlobalLock.LockForTimelineChanges(nameof(UpdateNamesFromActiveDirectoryAsync), cancellationToken);
             ISingleAccountDataSource dataSource;
             DateTime? sinceDate = null;
 
@@ -161,7 +161,7 @@ namespace Oblatix.CyveTor.Server.Users
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]
         public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
         {
-            var globalLock = await AsyncGlobalLock.LockForTimelineChanges(nameof(RenameDuplicateUsernamesAsync), cancellationToken);
+            using var globalLock = await AsyncGlobalLock.LockForTimelineChanges(nameof(RenameDuplicateUsernamesAsync), cancellationToken);
             logger.LogDebug("Renaming duplicate user names.");
 
             /*
@@ -238,41 +238,6 @@ namespace Oblatix.CyveTor.Server.Users
             // Multitenancy settings are written only when at least one rename happened.
             if (anyChanges)
                 await multitenancySettings.SaveAsync();
-        }
-
-        public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-        {
-            // ToArray starts every lookup at once, before WhenAll awaits them. The returned array
-            // keeps the order of userSources.
-            IEnumerable<Task<ServerUser>> getUsersTasks = userSources
-                .Select(async user => (await GetOrCreateUserAsync(user, cancellationToken)).User)
-                .ToArray();
-
-            return await Task.WhenAll(getUsersTasks);
-        }
-
-        public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-        {
-            // The existence check runs without the per-source lock. GetAsync then takes that lock
-            // and throws if the id cannot be resolved.
-            int? userId = await userDatabase.GetUserIdAsync(userSource, cancellationToken);
-
-            if (userId is null)
-            {
-                var user = await CreateUserAsync(userSource, cancellationToken);
-                return GetOrCreateUserResult.CreateUser(user);
-            }
-
-            var persistentUser = await GetAsync(userSource, cancellationToken);
-
-            return GetOrCreateUserResult.FromExistingUser(persistentUser);
-        }
-
-        public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-        {
-            using AsyncLockWithKey.ReleaseToken _ = await GetOrCreateUserLock(userSource).LockAsync(cancellationToken);
-            int userId = await userDatabase.GetUserIdOrThrowAsync(userSource, cancellationToken);
-            return await userDatabase.GetAsync(userId, cancellationToken);
         }
 
         public async Task<ServerUser> CreateUserAsync(IUserSource cyveTorUser, CancellationToken cancellationToken)
@@ -364,68 +329,55 @@ namespace Oblatix.CyveTor.Server.Users
         }
 
         /// <summary>
-        /// Both lock and unlock throw when the source does not resolve to an existing user.
+        /// Answers CanReadServerUser from the current user being the admin account.
         /// </summary>
-        public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+        public Task<bool> CheckAllowedOperationsAsync(int userId, int currentUserId, ServerUserOperation serverUserOperation, CancellationToken cancellationToken) =>
+            Task.FromResult(serverUserOperation == ServerUserOperation.CanReadServerUser && currentUserId == _userDatabase.AdminUser.UserId);
+
+        private async Task MarkUserAsDeletedAsync(int userId, CancellationToken cancellationToken)
         {
-            using AsyncLockWithKey.ReleaseToken _ = await GetOrCreateUserLock(user).LockAsync(cancellationToken);
-
-            int userId = await userDatabase.GetUserIdOrThrowAsync(user, cancellationToken);
-            ServerUser persistedUser = await userDatabase.GetAsync(userId, cancellationToken);
-
-            logger.LogWarning("Unlocking user {userId}.", persistedUser.UserId);
-
-            ServerUser updatedUser = await userDatabase.UpdateAsync(persistedUser.Unlock(), cancellationToken);
-
-            logger.LogWarning("User {userId} was unlocked.", updatedUser.UserId);
-
-            return updatedUser;
+            ServerUser? user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken)).SingleOrDefault();
+            if (user is not null)
+                await _userDatabase.SaveAsync(user.Delete(), cancellationToken);
         }
 
-        public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
+        /// <summary>
+        /// A user made by hand whose name is a Windows user's name is merged into the Windows user:
+        /// the Windows user takes its e-mail and teams where it has none, and the manual user is
+        /// marked deleted.
+        /// </summary>
+        private async Task MergeManualUserIfNeededAsync(IUserSource userSource, CancellationToken cancellationToken)
         {
-            using AsyncLockWithKey.ReleaseToken _ = await GetOrCreateUserLock(user).LockAsync(cancellationToken);
-            int userId = await userDatabase.GetUserIdOrThrowAsync(user, cancellationToken);
-            ServerUser persistedUser = await userDatabase.GetAsync(userId, cancellationToken);
+            ServerUser[] users = await _userDatabase.GetAsync(UserDatabaseQuery.All, cancellationToken);
+            ServerUser? manualUser = users.SingleOrDefault(user => user.UserType == userSource.UserType && user.UserKey == userSource.UserKey);
+            ServerUser? windowsUser = users.FirstOrDefault(user => user.UserType == "Windows" && string.Equals(user.Username, userSource.Username, StringComparison.OrdinalIgnoreCase));
+            if (manualUser is null || windowsUser is null || manualUser.UserId == windowsUser.UserId)
+                return;
 
-            logger.LogWarning("Locking user {userId}.", userId);
-
-            // Locking goes through DisableUserAsync, while unlocking uses a plain UpdateAsync.
-            ServerUser updatedUser = await userDatabase.DisableUserAsync(persistedUser.Lock(), cancellationToken);
-
-            logger.LogWarning("User {userId} was locked.", userId);
-
-            return updatedUser;
-        }
-
-        public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
-        {
-            using AsyncLockWithKey.ReleaseToken _ = await GetOrCreateUserLock(new UserSource(userId)).LockAsync(cancellationToken);
-
-            // The definition is read with watch: false, so this read does not subscribe to team
-            // changes.
-            TeamsDefinition teamsDefinition = await teamDatabase.GetTeamsDefinitionAsync(watch: false, cancellationToken);
-            ServerUser persistedUser = await userDatabase.GetAsync(userId, cancellationToken);
-
-            // A null primaryTeamId is allowed and clears the primary team. Only a non-null id must
-            // exist in the current definition.
-            if (primaryTeamId.HasValue && teamsDefinition.DoesTeamExist(primaryTeamId.Value) == false)
-                throw new BadRequestException($"Team with id '{primaryTeamId.Value}' does not exist.");
-
-            // Appending the nullable primary team and then filtering with OfType<int> drops a
-            // null, so clearing the primary team never adds an entry. The hash set removes
-            // duplicates: TeamIds [3, 5] with primary 5 gives {3, 5}, and with null it also gives
-            // {3, 5}.
-            IEnumerable<int> sanitizedTeamIds = persistedUser.TeamIds.Append(primaryTeamId).OfType<int>().ToHashSet();
-            var updatedUser = persistedUser with
+            logger.LogInformation("Merging user {manualUserId} into Windows user {userId}.", manualUser.UserId, windowsUser.UserId);
+            await _userDatabase.SaveAsync(windowsUser with
             {
-                PrimaryTeamId = primaryTeamId,
-                TeamIds = teamsDefinition.GetParentTeamIdsAndSelf(sanitizedTeamIds)
-            };
-
-            await userDatabase.UpdateAsync(updatedUser, cancellationToken);
-
-            return updatedUser;
+                Email = windowsUser.Email ?? manualUser.Email,
+                TeamIds = windowsUser.TeamIds.Union(manualUser.TeamIds).ToArray(),
+                PrimaryTeamId = windowsUser.PrimaryTeamId ?? manualUser.PrimaryTeamId
+            }, cancellationToken);
+            await MarkUserAsDeletedAsync(manualUser.UserId, cancellationToken);
         }
+
+        /// <summary>
+        /// Each user to rename gets its domain before its name: DOMAIN\name.
+        /// </summary>
+        private async Task RenameUsersAsync(IEnumerable<(ServerUser serverUser, bool ShouldRename)> usersToRename, CancellationToken cancellationToken)
+        {
+            foreach (var (serverUser, _) in usersToRename.Where(user => user.ShouldRename))
+            {
+                string newName = $@"{serverUser.WindowsDomain}\{serverUser.Username}";
+                await _userDatabase.SaveAsync(serverUser.Update(newName, serverUser.DisplayName, serverUser.UserKey), cancellationToken);
+                logger.LogInformation("User {userId} renamed from {oldName} to {newName}.", serverUser.UserId, serverUser.Username, newName);
+            }
+        }
+
+        private Task<IEnumerable<ISettingsUpdater>> GetAllSettingsUpdatersAsync(CancellationToken cancellationToken) =>
+            Task.FromResult(serviceProvider.GetServices<ISettingsUpdater>());
     }
 }

@@ -1,0 +1,6 @@
+namespace Oblatix.CyveTor.Shared.Tagging;
+
+public enum TagMode
+{
+    All
+}
