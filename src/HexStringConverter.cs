@@ -33,10 +33,10 @@ internal static class HexStringConverter
             return null;
         }
 
-        byte[] bytes = new byte[hex.Length];
-        for (var i = 0; i < bytes.Length; i += 2)
+        byte[] bytes = new byte[hex.Length / 2];
+        for (var i = 0; i < bytes.Length; i++)
         {
-            bytes[i] = GetByteValueFor(hex[i]);
+            bytes[i] = (byte)((GetByteValueFor(hex[2 * i]) << 4) | GetByteValueFor(hex[2 * i + 1]));
         }
 
         return bytes;

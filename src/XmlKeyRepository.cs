@@ -48,9 +48,9 @@ internal class XmlKeyRepository : IXmlRepository
         if (element is null)
             throw new ArgumentNullException(nameof(element));
 
-        // Only letters and digits are allowed, so the name cannot carry path separators or ".."
-        // into the file path built below.
-        if (string.IsNullOrEmpty(friendlyName) || !friendlyName.All(Char.IsLetterOrDigit))
+        // Only letters, digits and hyphens are allowed (DataProtection names keys "key-<guid>"),
+        // so the name cannot carry path separators or ".." into the file path built below.
+        if (string.IsNullOrEmpty(friendlyName) || !friendlyName.All(c => Char.IsLetterOrDigit(c) || c == '-'))
             throw new InvalidOperationException($"The friendly name provided '{friendlyName}' is not valid.");
 
         var directory = GetDirectory();

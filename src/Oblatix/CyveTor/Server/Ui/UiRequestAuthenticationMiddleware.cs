@@ -25,7 +25,10 @@ namespace Oblatix.CyveTor.Server.Ui
 
         public async Task InvokeAsync(HttpContext context, IUserDatabase userDatabase, IUserContextScopeFactory userContextScopeFactory, IAuthorizationTokenAccessor authorizationTokenAccessor)
         {
-            using IDisposable? userContextScope = await CreateUserContextScopeAsync(context, userDatabase, userContextScopeFactory);
+            // The context is put in place here, not in an awaited method, so that it flows on into
+            // the rest of the request.
+            UserContext? userContext = await GetUserContextAsync(context, userDatabase);
+            using IDisposable? userContextScope = userContext is null ? null : userContextScopeFactory.Create(userContext);
             try
             {
                 if (context.Request.Path.StartsWithSegments(UiRequestPath.TrimEnd('/'), out var rest) && HttpMethods.IsPost(context.Request.Method))
@@ -39,13 +42,13 @@ namespace Oblatix.CyveTor.Server.Ui
             }
         }
 
-        private static async Task<IDisposable?> CreateUserContextScopeAsync(HttpContext context, IUserDatabase userDatabase, IUserContextScopeFactory userContextScopeFactory)
+        private static async Task<UserContext?> GetUserContextAsync(HttpContext context, IUserDatabase userDatabase)
         {
             if (!int.TryParse(context.User.FindFirstValue(ClaimTypes.NameIdentifier), out int userId))
                 return null;
 
             ServerUser? user = (await userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), context.RequestAborted)).SingleOrDefault();
-            return user is null ? null : userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.For(user), SettingsScopes.User(userId)));
+            return user is null ? null : new UserContext(user, AuthorizationToken.For(user), SettingsScopes.User(userId));
         }
 
         private static async Task HandleUiRequestAsync(HttpContext context, string requestTypeName, bool signedIn, AuthorizationToken token)
