@@ -67,7 +67,8 @@ builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
     .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
 builder.Services.AddAuthorization();
 builder.Services.ConfigureKeyStorage(container);
-builder.Services.AddApplicationInsightsTelemetry();
+// Sampling is configured by ConfigureAppInsights alone, so the SDK's adaptive sampling is off.
+builder.Services.AddApplicationInsightsTelemetry(options => options.EnableAdaptiveSampling = false);
 builder.Services.Configure<AppInsightsSamplingSettings>(builder.Configuration.GetSection("AppInsights:Sampling"));
 
 var app = builder.Build();
