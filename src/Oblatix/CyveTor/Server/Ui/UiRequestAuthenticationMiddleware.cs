@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Oblatix.CyveTor.Server.Security;
@@ -17,21 +16,22 @@ namespace Oblatix.CyveTor.Server.Ui
     /// </summary>
     public class UiRequestAuthenticationMiddleware(RequestDelegate next)
     {
-        private const string UiRequestPath = "/ui-request/";
+        private const string UiRequestPath = "/ui-request";
 
         private static readonly Dictionary<string, Type> UiRequestTypes = typeof(UiRequestAttribute).Assembly.GetTypes()
             .Where(type => type.GetCustomAttribute<UiRequestAttribute>() is not null)
             .ToDictionary(type => type.Name);
 
-        public async Task InvokeAsync(HttpContext context, IUserDatabase userDatabase, IUserContextScopeFactory userContextScopeFactory, IAuthorizationTokenAccessor authorizationTokenAccessor)
+        public async Task InvokeAsync(HttpContext context, IUserContextScopeFactory userContextScopeFactory, IAuthorizationTokenAccessor authorizationTokenAccessor)
         {
-            // The context is put in place here, not in an awaited method, so that it flows on into
-            // the rest of the request.
-            UserContext? userContext = await GetUserContextAsync(context, userDatabase);
-            using IDisposable? userContextScope = userContext is null ? null : userContextScopeFactory.Create(userContext);
+            // The sign-in leaves the signed-in user in the request's items. The context is put in place
+            // here, not in an awaited method, so that it flows on into the rest of the request.
+            using IDisposable? userContextScope = context.Items[typeof(ServerUser)] is ServerUser user
+                ? userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.For(user), SettingsScopes.User(user.UserId)))
+                : null;
             try
             {
-                if (context.Request.Path.StartsWithSegments(UiRequestPath.TrimEnd('/'), out var rest) && HttpMethods.IsPost(context.Request.Method))
+                if (context.Request.Path.StartsWithSegments(UiRequestPath, out var rest) && HttpMethods.IsPost(context.Request.Method))
                     await HandleUiRequestAsync(context, rest.Value?.Trim('/') ?? "", userContextScope is not null, authorizationTokenAccessor.Token);
                 else
                     await next(context);
@@ -40,15 +40,6 @@ namespace Oblatix.CyveTor.Server.Ui
             {
                 context.Response.StatusCode = StatusCodes.Status403Forbidden;
             }
-        }
-
-        private static async Task<UserContext?> GetUserContextAsync(HttpContext context, IUserDatabase userDatabase)
-        {
-            if (!int.TryParse(context.User.FindFirstValue(ClaimTypes.NameIdentifier), out int userId))
-                return null;
-
-            ServerUser? user = (await userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), context.RequestAborted)).SingleOrDefault();
-            return user is null ? null : new UserContext(user, AuthorizationToken.For(user), SettingsScopes.User(userId));
         }
 
         private static async Task HandleUiRequestAsync(HttpContext context, string requestTypeName, bool signedIn, AuthorizationToken token)

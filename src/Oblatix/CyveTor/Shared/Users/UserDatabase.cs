@@ -89,19 +89,14 @@ public class UserDatabase(GlobalAppSettings settings, IConfiguration configurati
     public Task<ServerUser?> GetByNameAsync(string username, CancellationToken cancellationToken) =>
         Task.FromResult(Users().FirstOrDefault(user => !user.Deleted && string.Equals(user.Username, username, StringComparison.OrdinalIgnoreCase)));
 
-    public Task<ServerUser> AddAsync(ServerUser user, CancellationToken cancellationToken)
-    {
-        Users();
-        return Task.FromResult(_store.Update(users => Add(users, user)));
-    }
+    public Task<ServerUser> AddAsync(ServerUser user, CancellationToken cancellationToken) =>
+        Task.FromResult(_store.Update(users => Add(users, user)));
 
     /// <summary>
     /// Replaces the user with the same id; a user without an id is added.
     /// </summary>
-    public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken)
-    {
-        Users();
-        return Task.FromResult(_store.Update(users =>
+    public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken) =>
+        Task.FromResult(_store.Update(users =>
         {
             int index = users.FindIndex(stored => stored.UserId == user.UserId);
             if (user.UserId == 0 || index < 0)
@@ -109,7 +104,6 @@ public class UserDatabase(GlobalAppSettings settings, IConfiguration configurati
             users[index] = user;
             return user;
         }));
-    }
 
     public Task DeleteAsync(int userId, CancellationToken cancellationToken)
     {
@@ -131,30 +125,33 @@ public class UserDatabase(GlobalAppSettings settings, IConfiguration configurati
     private List<ServerUser> Users()
     {
         var users = _store.Read();
-        if (users.Count > 0)
-            return users;
-
-        return _store.Update(stored =>
+        return users.Count > 0 ? users : _store.Update(stored =>
         {
-            if (stored.Count == 0)
-            {
-                string? password = configuration["AdminPassword"];
-                stored.Add(new ServerUser
-                {
-                    UserId = AdminUserId,
-                    UserType = "CyveTor",
-                    UserKey = "admin",
-                    Username = "admin",
-                    DisplayName = "Administrator",
-                    Password = string.IsNullOrEmpty(password) ? null : passwordHasher.HashPassword(password)
-                });
-            }
+            AddAdminIfEmpty(stored);
             return stored.ToList();
         });
     }
 
-    private static ServerUser Add(List<ServerUser> users, ServerUser user)
+    private void AddAdminIfEmpty(List<ServerUser> users)
     {
+        if (users.Count > 0)
+            return;
+
+        string? password = configuration["AdminPassword"];
+        users.Add(new ServerUser
+        {
+            UserId = AdminUserId,
+            UserType = "CyveTor",
+            UserKey = "admin",
+            Username = "admin",
+            DisplayName = "Administrator",
+            Password = string.IsNullOrEmpty(password) ? null : passwordHasher.HashPassword(password)
+        });
+    }
+
+    private ServerUser Add(List<ServerUser> users, ServerUser user)
+    {
+        AddAdminIfEmpty(users);
         var added = user with { UserId = users.Max(stored => stored.UserId) + 1 };
         users.Add(added);
         return added;

@@ -58,6 +58,7 @@ public class BasicAuthenticationHandler(
         if (user is null || !passwordHasher.VerifyPassword(credentials[1], user.Password))
             return AuthenticateResult.Fail("Wrong user name or password.");
 
+        Context.Items[typeof(ServerUser)] = user;
         var identity = new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, user.UserId.ToString()), new Claim(ClaimTypes.Name, user.Username ?? "")], SchemeName);
         return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), SchemeName));
     }
