@@ -54,6 +54,25 @@ public class KeyStorageAndTelemetryTests
         using var withoutSampling = new TestServer();
         _ = withoutSampling.Services;
         Assert.DoesNotContain(withoutSampling.Log, line => line.StartsWith("Sampling enabled"));
+
+        using var excludingTypes = new TestServer(null, ("AppInsights:Sampling:Percentage", "0"), ("AppInsights:Sampling:ExcludedTypes:0", "Event"), ("AppInsights:Sampling:ExcludedTypes:1", "Exception"));
+        var sink = excludingTypes.Services.GetRequiredService<TelemetryConfiguration>().DefaultTelemetrySink;
+        var channel = new CollectingChannel();
+        sink.TelemetryChannel = channel;
+        var sent = new ITelemetry[] { new EventTelemetry("e"), new ExceptionTelemetry(new Exception("x")), new TraceTelemetry("t"), new RequestTelemetry() };
+        foreach (var item in sent)
+            sink.TelemetryProcessors.First().Process(item);
+        Assert.Equal(sent.Take(2), channel.Items);
+    }
+
+    private sealed class CollectingChannel : ITelemetryChannel
+    {
+        public List<ITelemetry> Items { get; } = [];
+        public bool? DeveloperMode { get; set; }
+        public string? EndpointAddress { get; set; }
+        public void Send(ITelemetry item) => Items.Add(item);
+        public void Flush() { }
+        public void Dispose() { }
     }
 
     private sealed class Collector : ITelemetryProcessor

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Timelines.Locking;
 
 namespace CyveTor.Server.Tests;
 
@@ -12,6 +13,7 @@ public class TimelineMergeTests
         server.WriteData("timelines.json", """
             [
               { "timelineKey": "work", "ownerId": 1, "schemaName": "Work", "displayName": "Work", "tags": ["a", "b"] },
+              { "timelineKey": "more", "ownerId": 1, "schemaName": "Work", "displayName": "More", "tags": ["d"] },
               { "timelineKey": "tags", "ownerId": 1, "schemaName": "ServerTag", "displayName": "Tags", "tags": ["b", "c"] },
               { "timelineKey": "lonely", "ownerId": 7, "schemaName": "Work", "displayName": "Lonely", "tags": ["x"] }
             ]
@@ -22,16 +24,25 @@ public class TimelineMergeTests
     private static JsonArray Timelines(TestServer server) => JsonNode.Parse(server.ReadData("timelines.json"))!.AsArray();
 
     [Fact]
-    public async Task MergingMovesTheTagsIntoTheServerTagTimelineAndDeletesTheSource()
+    public async Task MergingMovesTheTagsIntoTheServerTagTimelineAndDeletesTheSourceEvenWhenMergesWait()
     {
         using var server = ServerWithTimelines();
         using (var scope = server.Scope())
-            await scope.Resolve<MyTimelinesControllerService>().MergeTimelineIntoServerTagTimelineAsync("work", default);
+        {
+            var service = scope.Resolve<MyTimelinesControllerService>();
+            Task first, second;
+            using (await scope.Resolve<TimelineLockService>().LockTimelineForUpdateAsync("tags", TimeSpan.FromSeconds(1), default))
+            {
+                first = service.MergeTimelineIntoServerTagTimelineAsync("work", default);
+                second = service.MergeTimelineIntoServerTagTimelineAsync("more", default);
+            }
+            await Task.WhenAll(first, second);
+        }
 
         var timelines = Timelines(server);
-        Assert.DoesNotContain(timelines, timeline => timeline!["timelineKey"]!.GetValue<string>() == "work");
+        Assert.Equal(["lonely", "tags"], timelines.Select(timeline => timeline!["timelineKey"]!.GetValue<string>()).Order());
         var tags = timelines.Single(timeline => timeline!["timelineKey"]!.GetValue<string>() == "tags")!["tags"]!.AsArray().Select(tag => tag!.GetValue<string>());
-        Assert.Equal(["b", "c", "a"], tags);
+        Assert.Equal(["a", "b", "c", "d"], tags.Order());
     }
 
     [Fact]

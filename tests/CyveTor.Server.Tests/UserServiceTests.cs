@@ -9,7 +9,7 @@ namespace CyveTor.Server.Tests;
 public class UserServiceTests
 {
     private static CyveTorUser CyveTorUser(string username, string? password = null, string? token = null, string? cookie = null, string? lockSecret = null, string? resetSecret = null) =>
-        new(username, username, password!, token!, cookie!, lockSecret!, resetSecret!);
+        new(username, username + " Person", password!, token!, cookie!, lockSecret!, resetSecret!);
 
     private static async Task<ServerUser> Stored(TestServer.UserScope scope, int userId) =>
         (await scope.Resolve<IUserDatabase>().GetAsync(UserDatabaseQuery.All.WithUserId(userId) with { IncludeMarkedAsDeleted = true }, default)).Single();
@@ -62,6 +62,8 @@ public class UserServiceTests
 
         var first = await service.CreateUserAsync(CyveTorUser("First"), default);
         Assert.Equal(2, first.UserId);
+        Assert.Equal("First Person", first.DisplayName);
+        Assert.Equal("First Person", Data(server, "users.json")[1]!["displayName"]!.GetValue<string>());
         Assert.Equal(["OtherLeave", "AnnualLeave"], Data(server, "leaveTypes.json").Select(type => type!["id"]!.GetValue<string>()));
         Assert.Equal([true, false], Data(server, "userLeaveTypeSettings.json").Select(settings => settings!["isDefault"]!.GetValue<bool>()));
         Assert.Single(Data(server, "tagCombinationLists.json"));

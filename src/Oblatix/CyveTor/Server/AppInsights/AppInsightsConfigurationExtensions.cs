@@ -38,11 +38,11 @@ public static class AppInsightsConfigurationExtensions
                         settings.ExcludedMinSeverityLevel));
             }
 
-            // For example, ["Event","Exception"] becomes "Event,Exception". Null means no types
+            // For example, ["Event","Exception"] becomes "Event;Exception". Null means no types
             // are excluded from sampling.
             var excludedTypes = settings.ExcludedTypes == null
                 ? null
-                : String.Join(",", settings.ExcludedTypes);
+                : String.Join(";", settings.ExcludedTypes);
             samplingProcessor.UseSampling(settings.Percentage.Value, excludedTypes);
 
             // The added processors take effect only once the chain is built.

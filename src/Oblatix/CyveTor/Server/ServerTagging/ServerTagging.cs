@@ -18,8 +18,13 @@ public class ServerTagTimelineService(ITimelineService timelineService)
 public class TagImportService(ITimelineService timelineService)
 {
     /// <summary>
-    /// Adds the source's tags to the target's; TagMode.All takes every tag of the source.
+    /// Adds the source's tags to the target as it is stored now, read by its key, so that imports
+    /// made one after another under the target's lock all keep their tags. TagMode.All takes every
+    /// tag of the source.
     /// </summary>
-    public Task ImportFromTimelineAsync(TimelineRecord target, TimelineRecord source, TagMode tagMode, CancellationToken cancellationToken) =>
-        timelineService.SaveTimelineAsync(target with { Tags = target.Tags.Union(source.Tags).ToArray() }, cancellationToken);
+    public async Task ImportFromTimelineAsync(TimelineRecord target, TimelineRecord source, TagMode tagMode, CancellationToken cancellationToken)
+    {
+        var stored = await timelineService.GetTimelineAsync(target.TimelineKey, cancellationToken).ConfigureAwait(false) ?? target;
+        await timelineService.SaveTimelineAsync(stored with { Tags = stored.Tags.Union(source.Tags).ToArray() }, cancellationToken).ConfigureAwait(false);
+    }
 }

@@ -55,7 +55,7 @@ public record ServerUser
             UserType = userSource.UserType,
             UserKey = userSource.UserKey,
             Username = userSource.Username,
-            DisplayName = userSource.Username,
+            DisplayName = (userSource as CyveTorUser)?.DisplayName ?? userSource.Username,
             Email = source?.Email,
             Sid = source?.Sid,
             WindowsDomain = source?.DataSource?.Domain,

@@ -61,8 +61,8 @@ public interface IUserDatabase
 }
 
 /// <summary>
-/// Users in users.json under the data folder. When the file holds no user, the admin account is
-/// created with the password of the setting AdminPassword.
+/// Users in users.json under the data folder. When the file holds no user with id 1, the admin
+/// account is added with the password of the setting AdminPassword.
 /// </summary>
 public class UserDatabase(GlobalAppSettings settings, IConfiguration configuration, PasswordHasher passwordHasher) : IUserDatabase
 {
@@ -125,16 +125,16 @@ public class UserDatabase(GlobalAppSettings settings, IConfiguration configurati
     private List<ServerUser> Users()
     {
         var users = _store.Read();
-        return users.Count > 0 ? users : _store.Update(stored =>
+        return users.Any(user => user.UserId == AdminUserId) ? users : _store.Update(stored =>
         {
-            AddAdminIfEmpty(stored);
+            AddAdminIfMissing(stored);
             return stored.ToList();
         });
     }
 
-    private void AddAdminIfEmpty(List<ServerUser> users)
+    private void AddAdminIfMissing(List<ServerUser> users)
     {
-        if (users.Count > 0)
+        if (users.Any(user => user.UserId == AdminUserId))
             return;
 
         string? password = configuration["AdminPassword"];
@@ -151,7 +151,7 @@ public class UserDatabase(GlobalAppSettings settings, IConfiguration configurati
 
     private ServerUser Add(List<ServerUser> users, ServerUser user)
     {
-        AddAdminIfEmpty(users);
+        AddAdminIfMissing(users);
         var added = user with { UserId = users.Max(stored => stored.UserId) + 1 };
         users.Add(added);
         return added;
