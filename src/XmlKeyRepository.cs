@@ -81,11 +81,8 @@ internal class XmlKeyRepository : IXmlRepository
                 "Error on reading DataProtection key file {file}.",
                 file);
 
-            // Any read or decrypt failure deletes the file, including a key or IV that differs
-            // from the one it was written with. Changing XmlAesCipher's key therefore discards
-            // every stored key file on the next read.
-            File.Delete(file);
-
+            // The file is kept: a failure may pass (a lock, or a key or IV set back to the one it
+            // was written with), and deleting it would lose the key for good.
             return null;
         }
     }

@@ -16,7 +16,7 @@ public class KeyStorageAndTelemetryTests
     private static string[] KeyFiles(TestServer server) => Directory.GetFiles(Path.Combine(server.DataDir, "DataProtectionKeys"));
 
     [Fact]
-    public void DataProtectionKeysAreStoredEncryptedAndReadBackWithTheSameKey()
+    public void DataProtectionKeysAreStoredEncryptedReadBackWithTheSameKeyAndKeptUnderAnother()
     {
         string dataDir, payload;
         using (var server = new TestServer())
@@ -34,7 +34,10 @@ public class KeyStorageAndTelemetryTests
         using var otherKey = new TestServer(dataDir, ("KeyStorage:Key", new string('7', 64)));
         Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() =>
             otherKey.Services.GetRequiredService<IDataProtectionProvider>().CreateProtector("test").Unprotect(payload));
-        Assert.DoesNotContain(oldKeyFile, KeyFiles(otherKey));
+        Assert.Contains(oldKeyFile, KeyFiles(otherKey));
+
+        using var keyBack = new TestServer(dataDir);
+        Assert.Equal("hello", keyBack.Services.GetRequiredService<IDataProtectionProvider>().CreateProtector("test").Unprotect(payload));
     }
 
     [Fact]
