@@ -144,11 +144,11 @@ namespace Oblatix.CyveTor.Server.Users
                         cancellationToken
                     );
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     logger.LogError(ex, "Failed to get or create user '{userName}' from the data source.", adName);
                     // When creation fails, the merge step is skipped for that account and the loop
-                    // moves on to the next one.
+                    // moves on to the next one. A cancellation ends the sync.
                     continue;
                 }
 
@@ -190,9 +190,10 @@ namespace Oblatix.CyveTor.Server.Users
                     continue;
 
                 string? userName = adName.Name;
-                ServerUser? sameNamedUser = (await userDatabase.GetByNameAsync(userName, cancellationToken));
+                ServerUser? sameNamedUser = (await userDatabase.GetAllUsersAsync(cancellationToken))
+                    .FirstOrDefault(user => user.UserId != serverUser.UserId && string.Equals(user.Username, userName, StringComparison.OrdinalIgnoreCase));
 
-                // Nothing to rename - user name is unique
+                // Nothing to rename - no other user has the name
                 if (sameNamedUser is null)
                     continue;
 

@@ -81,7 +81,7 @@ namespace Oblatix.CyveTor.Server.Users
             try
             {
                 using var pc = new PrincipalContext(contextType);
-                var up = UserPrincipal.FindByIdentity(pc, identity);
+                using var up = UserPrincipal.FindByIdentity(pc, identity);
                 if (up != null)
                 {
                     return up.DisplayName;

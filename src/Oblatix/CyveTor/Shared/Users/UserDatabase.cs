@@ -47,8 +47,6 @@ public interface IUserDatabase
 
     Task<IEnumerable<ServerUser>> GetAllClientsAsync(CancellationToken cancellationToken);
 
-    Task<ServerUser?> GetByNameAsync(string username, CancellationToken cancellationToken);
-
     Task<ServerUser> AddAsync(ServerUser user, CancellationToken cancellationToken);
 
     Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken);
@@ -85,9 +83,6 @@ public class UserDatabase(GlobalAppSettings settings, IConfiguration configurati
 
     public Task<IEnumerable<ServerUser>> GetAllClientsAsync(CancellationToken cancellationToken) =>
         Task.FromResult(Users().Where(user => user.IsClient && !user.Deleted));
-
-    public Task<ServerUser?> GetByNameAsync(string username, CancellationToken cancellationToken) =>
-        Task.FromResult(Users().FirstOrDefault(user => !user.Deleted && string.Equals(user.Username, username, StringComparison.OrdinalIgnoreCase)));
 
     public Task<ServerUser> AddAsync(ServerUser user, CancellationToken cancellationToken) =>
         Task.FromResult(_store.Update(users => Add(users, user)));
