@@ -41,7 +41,7 @@ internal class CryptoSettings
             {
                 description = value;
                 // A new description gets a fresh provider, and both key arrays are cleared so the
-                // getters rebuild them through KeyLoader.won on next read.
+                // getters rebuild them through KeyLoader.LoadKeys on next read.
                 cryptoProvider = SettingsXmlHelper.CreateRsaProvider();
                 publicKey = null;
                 privateKey = null;
@@ -110,11 +110,11 @@ internal class CryptoSettings
     {
         get
         {
-            // A null array triggers KeyLoader.won on every read, so this getter can return null if
+            // A null array triggers KeyLoader.LoadKeys on every read, so this getter can return null if
             // that call leaves the field unset.
             if (publicKey == null)
             {
-                KeyLoader.won(this);
+                KeyLoader.LoadKeys(this);
             }
             return publicKey;
         }
@@ -127,7 +127,7 @@ internal class CryptoSettings
         {
             if (privateKey == null)
             {
-                KeyLoader.won(this);
+                KeyLoader.LoadKeys(this);
             }
             return privateKey;
         }

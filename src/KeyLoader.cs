@@ -3,7 +3,7 @@
 /// </summary>
 internal static class KeyLoader
 {
-    public static void won(CryptoSettings settings)
+    public static void LoadKeys(CryptoSettings settings)
     {
         settings.PublicKey = settings.CryptoProvider.ExportCspBlob(false);
         settings.PrivateKey = settings.CryptoProvider.ExportCspBlob(true);
