@@ -33,9 +33,9 @@ internal static class SettingsXmlHelper
 
     public static string ComputeBucket(string text)
     {
-        int num = text == null ? 0 : ComputeHash(text);
-        num = System.Math.Abs(num % IntConstants.ymi(25));
-        return num.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        int bucket = text == null ? 0 : ComputeHash(text);
+        bucket = System.Math.Abs(bucket % IntConstants.ymi(25));
+        return bucket.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
     public static string StripCharacters(string text, string characters)
@@ -182,30 +182,30 @@ internal static class SettingsXmlHelper
     public static string ToBase32String(byte[] data)
     {
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
-        int num = 5;
-        int num2 = 0;
-        while (num2 < data.Length)
+        int bitPosition = 5;
+        int byteIndex = 0;
+        while (byteIndex < data.Length)
         {
             byte b;
-            if (num > 8)
+            if (bitPosition > 8)
             {
-                b = (byte)(data[num2++] >> (num - 5));
-                if (num2 != data.Length)
+                b = (byte)(data[byteIndex++] >> (bitPosition - 5));
+                if (byteIndex != data.Length)
                 {
-                    b = (byte)(((byte)(data[num2] << (16 - num)) >> 3) | b);
+                    b = (byte)(((byte)(data[byteIndex] << (16 - bitPosition)) >> 3) | b);
                 }
 
-                num -= 3;
+                bitPosition -= 3;
             }
-            else if (num == 8)
+            else if (bitPosition == 8)
             {
-                b = (byte)(data[num2++] >> 3);
-                num -= 3;
+                b = (byte)(data[byteIndex++] >> 3);
+                bitPosition -= 3;
             }
             else
             {
-                b = (byte)((byte)(data[num2] << (8 - num)) >> 3);
-                num += 5;
+                b = (byte)((byte)(data[byteIndex] << (8 - bitPosition)) >> 3);
+                bitPosition += 5;
             }
 
             stringBuilder.Append(StringConstants.ymc(7912)[b]);
@@ -304,15 +304,15 @@ internal static class SettingsXmlHelper
 
     public static byte[] SignSha1(System.Security.Cryptography.RSACryptoServiceProvider rsa, byte[] data)
     {
-        System.Security.Cryptography.SHA1 sHA = System.Security.Cryptography.SHA1.Create();
-        byte[] rgbHash = sHA.ComputeHash(data);
+        System.Security.Cryptography.SHA1 sha1 = System.Security.Cryptography.SHA1.Create();
+        byte[] rgbHash = sha1.ComputeHash(data);
         return rsa.SignHash(rgbHash, null);
     }
 
     public static bool VerifySha1(System.Security.Cryptography.RSACryptoServiceProvider rsa, byte[] data, byte[] signature)
     {
-        System.Security.Cryptography.SHA1 sHA = System.Security.Cryptography.SHA1.Create();
-        byte[] rgbHash = sHA.ComputeHash(data);
+        System.Security.Cryptography.SHA1 sha1 = System.Security.Cryptography.SHA1.Create();
+        byte[] rgbHash = sha1.ComputeHash(data);
         return rsa.VerifyHash(rgbHash, null, signature);
     }
 
@@ -320,32 +320,32 @@ internal static class SettingsXmlHelper
     {
         System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
         byte[] key = rsa.Encrypt(aesAlg.Key, false);
-        byte[] iV = rsa.Encrypt(aesAlg.IV, false);
+        byte[] iv = rsa.Encrypt(aesAlg.IV, false);
         int keyLength = key.Length;
         memoryStream.Write(System.BitConverter.GetBytes(keyLength), 0, 4);
         memoryStream.Write(key, 0, key.Length);
-        int ivLength = iV.Length;
+        int ivLength = iv.Length;
         memoryStream.Write(System.BitConverter.GetBytes(ivLength), 0, 4);
-        memoryStream.Write(iV, 0, iV.Length);
+        memoryStream.Write(iv, 0, iv.Length);
         memoryStream.Flush();
         return System.Convert.ToBase64String(memoryStream.ToArray());
     }
 
     public static void UnwrapSymmetricKey(System.Security.Cryptography.RSACryptoServiceProvider rsa, System.Security.Cryptography.SymmetricAlgorithm aesAlg, string data)
     {
-        byte[] array4 = System.Convert.FromBase64String(data);
-        System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(array4);
-        byte[] array = new byte[4];
-        memoryStream.Read(array, 0, 4);
-        int keyLength = System.BitConverter.ToInt32(array, 0);
-        byte[] array2 = new byte[keyLength];
-        memoryStream.Read(array2, 0, keyLength);
-        memoryStream.Read(array, 0, 4);
-        int ivLength = System.BitConverter.ToInt32(array, 0);
-        byte[] array3 = new byte[ivLength];
-        memoryStream.Read(array3, 0, array3.Length);
-        aesAlg.Key = rsa.Decrypt(array2, false);
-        aesAlg.IV = rsa.Decrypt(array3, false);
+        byte[] wrapped = System.Convert.FromBase64String(data);
+        System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(wrapped);
+        byte[] lengthBytes = new byte[4];
+        memoryStream.Read(lengthBytes, 0, 4);
+        int keyLength = System.BitConverter.ToInt32(lengthBytes, 0);
+        byte[] encryptedKey = new byte[keyLength];
+        memoryStream.Read(encryptedKey, 0, keyLength);
+        memoryStream.Read(lengthBytes, 0, 4);
+        int ivLength = System.BitConverter.ToInt32(lengthBytes, 0);
+        byte[] encryptedIv = new byte[ivLength];
+        memoryStream.Read(encryptedIv, 0, encryptedIv.Length);
+        aesAlg.Key = rsa.Decrypt(encryptedKey, false);
+        aesAlg.IV = rsa.Decrypt(encryptedIv, false);
     }
 
     public static byte[] SerializeEncryptedTable(System.Security.Cryptography.SymmetricAlgorithm aesAlg, System.Collections.Hashtable secrets)
@@ -562,27 +562,27 @@ internal static class SettingsXmlHelper
 
     internal static ushort ComputeChecksum(byte[] data)
     {
-        int num = IntConstants.ymi(35);
+        int hash = IntConstants.ymi(35);
         for (int i = 0; i < data.Length; i++)
         {
-            int num2 = data[i];
-            num = (num << 5) + num ^ num2;
+            int value = data[i];
+            hash = (hash << 5) + hash ^ value;
         }
 
-        num %= IntConstants.ymi(10);
-        return (ushort)num;
+        hash %= IntConstants.ymi(10);
+        return (ushort)hash;
     }
 
     private static int ComputeHash(string text)
     {
-        int num = IntConstants.ymi(35);
+        int hash = IntConstants.ymi(35);
         for (int i = 0; i < text.Length; i++)
         {
-            int num2 = text[i];
-            num = (num << 5) + num ^ num2;
+            int value = text[i];
+            hash = (hash << 5) + hash ^ value;
         }
 
-        return num;
+        return hash;
     }
 
     private static string[] FormatXmlLines(string xml)
