@@ -15,8 +15,8 @@ internal static class HexStringConverter
     /// Hex encoding translation dictionary. TKeys are chars, values are 1-byte integers giving the value of the hex digit represented by the char.
     /// </summary>
     private static readonly Dictionary<char, byte> encoding = @"0123456789ABCDEF".Select((c, i) => new { Char = c, Value = (byte)i })
-                                                                               .ToDictionary(dataAccess => dataAccess.Char, 
-                                                                                             dataAccess => dataAccess.Value);
+                                                                               .ToDictionary(entry => entry.Char, 
+                                                                                             entry => entry.Value);
 
     /// <summary>
     /// Converts hex string to a byte array.

@@ -47,9 +47,9 @@ internal static class XmlAesCipher
             throw new InvalidOperationException();
 
         using Aes aes = Aes.Create();
-        using ICryptoTransform encryptor = aes.CreateDecryptor(_encryptionKey(), _encryptionIv());
+        using ICryptoTransform decryptor = aes.CreateDecryptor(_encryptionKey(), _encryptionIv());
         using MemoryStream ms = new();
-        using var cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write);
+        using var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Write);
         cs.Write(encryptedBytes.AsSpan());
         cs.FlushFinalBlock();
         // Writing left the position at the end, so it is rewound before XElement.Load.

@@ -97,11 +97,11 @@ namespace Oblatix.CyveTor.Server.Users
 
         private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
         {
-            var timeline = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
+            var timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
 
             // Only timelines whose OwnerId matches are deleted, one call each, with "DeleteUser"
             // passed as the reason.
-            foreach (var deletedUsersTimeline in timeline.Where(t => t.OwnerId == userId))
+            foreach (var deletedUsersTimeline in timelines.Where(t => t.OwnerId == userId))
             {
                 await _timelineService.DeleteTimelineAsync(deletedUsersTimeline.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);
             }

@@ -61,14 +61,14 @@ public partial class UserService : IUserService
     {
         var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
 
-        var noTeamsAndWorkTypesUserLimitReached = await CheckUserLimitAsync(cancellationToken)
+        var belowLicenseLimit = await CheckUserLimitAsync(cancellationToken)
             .ConfigureAwait(false);
 
         var builder = new UsersAllowedOperationsBuilder(
             new UserAllowedOperationsBuilder(
                 authenticationType,
                 currentUserId,
-                noTeamsAndWorkTypesUserLimitReached));
+                belowLicenseLimit));
 
         return builder
             .GetOperations(user)

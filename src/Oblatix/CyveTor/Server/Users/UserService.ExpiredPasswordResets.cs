@@ -5,7 +5,7 @@ namespace Oblatix.CyveTor.Server.Users;
 
 public partial class UserService : IUserService
 {
-  #region IUserService членов
+  #region IUserService members
 
   public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
   {

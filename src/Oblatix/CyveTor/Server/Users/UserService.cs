@@ -105,7 +105,7 @@ namespace Oblatix.CyveTor.Server.Users
                     DateTime sinceDateUtc = timestamp.Value;
 
                     sinceDate = sinceDateUtc.ToLocalTime();
-                    logger.LogDebug("Requested LDAP watermark (UTC): {she}. Requested LDAP watermark (local): {date}.", sinceDateUtc, sinceDate.Value);
+                    logger.LogDebug("Requested LDAP watermark (UTC): {dateUtc}. Requested LDAP watermark (local): {date}.", sinceDateUtc, sinceDate.Value);
                 }
                 else
                 {

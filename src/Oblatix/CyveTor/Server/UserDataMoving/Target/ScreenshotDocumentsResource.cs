@@ -15,11 +15,11 @@ public class ScreenshotDocumentsResource
     /// <summary>
     /// Copies each argument into the property of the same name.
     /// </summary>
-    public static ScreenshotDocumentsResource Create(string? OpenIdConnectUserId, string? environmentId, DateTimeOffset screenshotTime, long sequence)
+    public static ScreenshotDocumentsResource Create(string? openIdConnectUserId, string? environmentId, DateTimeOffset screenshotTime, long sequence)
     {
         return new ScreenshotDocumentsResource
         {
-            OpenIdConnectUserId = OpenIdConnectUserId,
+            OpenIdConnectUserId = openIdConnectUserId,
             EnvironmentId = environmentId,
             ScreenshotTime = screenshotTime,
             Sequence = sequence,

@@ -97,15 +97,15 @@ public class SetupController : Controller
                 if (users.Length == 0)
                     return ClientValidStatus.Invalid;
 
-                ServerUser? un;
+                ServerUser? unlockedUser;
 
                 // SingleOrDefault throws if more than one unlocked match exists; the catch below
                 // then reports Invalid.
-                un = users.SingleOrDefault(user => user.LockSecret is null);
+                unlockedUser = users.SingleOrDefault(user => user.LockSecret is null);
 
                 // Matches exist but all carry a LockSecret, so the account is reported Locked
                 // rather than Invalid.
-                return un != null ? ClientValidStatus.Valid : ClientValidStatus.Locked;
+                return unlockedUser != null ? ClientValidStatus.Valid : ClientValidStatus.Locked;
             }
 
             string[] userInfo;
